@@ -6,30 +6,30 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
-// Each test starts the built launcher with stubs/start, as a user does, from a copy of build/package
-// and a working directory of its own, which stands for System32.
+// Each test starts the built launcher with stubs/start, as a user does, from its own copy of build/ and
+// stubs/ in a folder that anyone may read, which is also the working directory that stands for System32.
 public class LauncherTests {
     const string Unfinished = "小驰安装未完成";
     static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
     readonly string work = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-    readonly string package;
+    readonly string package, launch;
 
     public LauncherTests() {
-        package = Path.Combine(work, "package");
+        package = Path.Combine(work, "build/package");
+        launch = Path.Combine(work, "stubs/start");
         Directory.CreateDirectory(work);
-        Process.Start("cp", new[] { "-r", Path.Combine(Root, "build/package"), package }).WaitForExit();
+        Process.Start("cp", new[] { "-r", Path.Combine(Root, "build"), Path.Combine(Root, "stubs"), work }).WaitForExit();
     }
 
     (int Code, string Out, string Err) Launch(string args, string version = "10.0.19045", string servicePack = "0",
                                               string architecture = "AMD64", string box = null, bool asNobody = false) {
-        var start = new ProcessStartInfo(asNobody ? "setpriv" : Path.Combine(Root, "stubs/start")) {
+        var start = new ProcessStartInfo(asNobody ? "setpriv" : launch) {
             WorkingDirectory = work, RedirectStandardOutput = true, RedirectStandardError = true
         };
         if (asNobody)
-            foreach (var arg in new[] { "--reuid=nobody", "--regid=nogroup", "--clear-groups", Path.Combine(Root, "stubs/start") })
+            foreach (var arg in new[] { "--reuid=nobody", "--regid=nogroup", "--clear-groups", launch })
                 start.ArgumentList.Add(arg);
         if (args != null) start.ArgumentList.Add(args);
-        start.Environment["PACKAGE"] = package;
         start.Environment["PROCESSOR_ARCHITECTURE"] = architecture;
         if (version != null) {
             start.Environment["Win32_OperatingSystem_Version"] = version;
