@@ -13,9 +13,10 @@ namespace System.Management {
         public ManagementObjectCollection Get() {
             var select = Regex.Match(query, @"^\s*SELECT\s+(.+?)\s+FROM\s+(\w+)\s*$", RegexOptions.IgnoreCase);
             var item = new ManagementObject();
-            foreach (var property in select.Groups[1].Value.Split(',')) {
-                var value = Environment.GetEnvironmentVariable(select.Groups[2].Value + "_" + property.Trim());
-                if (value != null) item.Properties[property.Trim()] = value;
+            foreach (var selected in select.Groups[1].Value.Split(',')) {
+                var property = selected.Trim();
+                var value = Environment.GetEnvironmentVariable(select.Groups[2].Value + "_" + property);
+                if (value != null) item.Properties[property] = value;
             }
             return new ManagementObjectCollection(item.Properties.Count > 0 ? new[] { item } : new ManagementObject[0]);
         }
