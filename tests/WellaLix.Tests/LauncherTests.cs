@@ -8,7 +8,7 @@ using Xunit;
 
 // Each test starts the built launcher with stubs/start, as a user does, from its own copy of build/ and
 // stubs/ in a folder that anyone may read, which is also the working directory that stands for System32.
-public class LauncherTests {
+public class LauncherTests : IDisposable {
     const string Unfinished = "小驰安装未完成";
     static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
     readonly string work = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
@@ -20,6 +20,8 @@ public class LauncherTests {
         Directory.CreateDirectory(work);
         Process.Start("cp", new[] { "-r", Path.Combine(Root, "build"), Path.Combine(Root, "stubs"), work }).WaitForExit();
     }
+
+    public void Dispose() { Directory.Delete(work, true); }
 
     (int Code, string Out, string Err) Launch(string args, string version = "10.0.19045", string servicePack = "0",
                                               string architecture = "AMD64", string box = null, bool asNobody = false) {
