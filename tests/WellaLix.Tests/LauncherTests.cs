@@ -43,7 +43,7 @@ public class LauncherTests : IDisposable {
         if (box != null) {
             // Mono writes the UTF-8 title into the Latin-1 WM_NAME that xdotool matches.
             var title = string.Concat(Encoding.UTF8.GetBytes(box).Select(b => (char)b));
-            using var dismiss = Process.Start("timeout", new[] { "60", "xdotool", "search", "--sync", "--name", "^" + title + "$", "windowfocus", "--sync", "key", "Return" });
+            using var dismiss = Process.Start("timeout", new[] { "60", "xdotool", "search", "--sync", "--onlyvisible", "--name", "^" + title + "$", "windowfocus", "--sync", "key", "Return" });
             dismiss.WaitForExit();
             Assert.Equal(0, dismiss.ExitCode);
         }
