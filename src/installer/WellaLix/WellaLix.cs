@@ -54,7 +54,7 @@ internal static class LegacyPrerequisiteLauncher {
     private static List<string> Updates() {
         int servicePack;
         var version = WindowsVersion(out servicePack);
-        if (!(version.Major >= 6 && (version.Major != 6 || version.Minor >= 1))) throw new InvalidOperationException("需要 Windows 7 SP1 或更新系统。");
+        if (version.Major < 6 || version.Major == 6 && version.Minor < 1) throw new InvalidOperationException("需要 Windows 7 SP1 或更新系统。");
         if (version.Major == 6 && version.Minor == 1 && servicePack < 1) throw new InvalidOperationException("请先安装微软 Windows 7 Service Pack 1，再运行本安装程序。");
         if (!Os64) throw new InvalidOperationException("此安装包仅用于64位系统，请下载32位安装包。");
         var architecture = Os64 ? "x64" : "x86";
