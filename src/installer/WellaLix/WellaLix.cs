@@ -62,8 +62,8 @@ internal static class LegacyPrerequisiteLauncher {
         var kernel32 = GetModuleHandle("kernel32.dll");
         if (version.Major == 6 && version.Minor == 1 && GetProcAddress(kernel32, "AddDllDirectory") == IntPtr.Zero) wanted.Add("Windows6.1-KB3063858-" + architecture + ".msu");
         if (version.Major == 6 && !File.Exists(Path.Combine(Environment.SystemDirectory, "ucrtbase.dll"))) {
-            string products = version.Minor == 1 ? "Windows6.1" : version.Minor == 2 ? "Windows8-RT" : version.Minor == 3 ? "Windows8.1" : null;
-            if (products != null) wanted.Add(products + "-KB2999226-" + architecture + ".msu");
+            string product = version.Minor == 1 ? "Windows6.1" : version.Minor == 2 ? "Windows8-RT" : version.Minor == 3 ? "Windows8.1" : null;
+            if (product != null) wanted.Add(product + "-KB2999226-" + architecture + ".msu");
         }
         return wanted;
     }
